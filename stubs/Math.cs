@@ -52,6 +52,7 @@ namespace UnityEngine {
 		}
 		public static float Angle(Quaternion a, Quaternion b) =>
 			2f * MathF.Acos(MathF.Min(1f, MathF.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w))) * Mathf.Rad2Deg;
+		public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
 	}
 
 	/// <summary>Row-major 4 × 4 matrix for affine transforms.</summary>

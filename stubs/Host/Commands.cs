@@ -22,6 +22,7 @@ namespace Host {
 		public Commands(string root = ".", params Type[] plugins) {
 			SceneManager.LoadScene("Boot", true);
 			ButtonControl.ReleaseAll(); PhotonNetwork.Host(0);
+			Time.time = Time.unscaledTime = 0f; Time.frameCount = 0;
 			Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
 			Level.BuildGame(); Level.Load("Level");
 			Chainloader.Load(new[] { typeof(HostCharger.Plugin), typeof(HostRoleSeries.RoleMenu) }.Concat(plugins));

@@ -132,3 +132,127 @@ public class StationTests : HostTest {
 		Assert.Contains("charge 100.0%, total 100, crystals 10, charging no", Status("station"));
 	}
 }
+
+public class ZapTests : HostTest {
+	[Fact]
+	public void ATumbleIntoAnEnemyZapsAndStunsItWithTheBatonsSparks() {
+		Start("", Select + "; wait 1; goto Enemy; press Q; wait 0.4");
+		Assert.Contains("health 90, stunned 4.6 s", Status("enemy"));
+		Assert.Equal("sparks: Sparks at (0.00, 1.00, 4.00), Glow at (0.00, 1.00, 4.00)", Status("sparks"));
+		Run("release Q; wait 2");
+		Assert.Equal(1, Carriers("Item Stun Baton"));
+		Assert.Equal("sparks: none", Status("sparks"));
+		Level<Enemy>().Type = EnemyType.Heavy;
+		Run("wait 3; press Q; wait 0.4; release Q");
+		Assert.Contains("health 80, stunned no", Status("enemy"));
+		Assert.StartsWith("sparks: Sparks", Status("sparks"));
+		Run("wait 2; press F10; wait 0.1; release F10; click Charger; wait 0.1; press F10; wait 0.1; release F10; press Q; wait 0.4; release Q");
+		Assert.Contains("health 70, stunned no", Status("enemy"));
+		Assert.Equal(0, Carriers("Item Stun Baton"));
+	}
+}
+
+public class GamepadTests : HostTest {
+	[Fact]
+	public void ThePadChordRechargesOnlyFromAFreshPress() {
+		Start(PadChord, "pad LeftShoulder; pad RightShoulder; " + Select + "; grab Flashlight; wait 1");
+		Assert.Contains("life 40.0%", Status("battery Flashlight"));
+		Run("unpad LeftShoulder; unpad RightShoulder; wait 0.1; pad LeftShoulder; pad RightShoulder; wait 2");
+		Assert.Contains("life 100.0%, bars 4/4", Status("battery Flashlight"));
+	}
+
+	[Fact]
+	public void TheChordHidesTumbleAndRotateThroughTheirRelease() {
+		Start(PadChord, Select + "; grab Crate; pad LeftShoulder; pad RightShoulder; wait 0.5");
+		Assert.Contains("tumbling no", Status("player"));
+		Assert.Contains("turned 0 degrees", Status("held"));
+		Run("unpad LeftShoulder; unpad RightShoulder; wait 0.1; pad RightShoulder; wait 0.1; unpad RightShoulder");
+		Assert.Contains("tumbling yes", Status("player"));
+		Run("wait 1.5; press R; press Q; wait 0.1; release Q");
+		Assert.Contains("tumbling no", Status("player"));
+	}
+
+	[Fact]
+	public void WithoutSuppressionTheGameActsOnTheChordToo() {
+		Start(PadChord + "SuppressConflictingGamepadActions = false\n", Select + "; grab Crate; pad LeftShoulder; pad RightShoulder; wait 0.5");
+		Assert.Contains("tumbling yes", Status("player"));
+		Assert.Contains("turned 45 degrees", Status("held"));
+	}
+}
+
+public class ConfigTests : HostTest {
+	[Fact]
+	public void ADisabledChargerIsNotOffered() {
+		string log = Start("[General]\nEnabled = false\n", "press F10; wait 0.1; release F10; click Charger; press F10; wait 0.1; release F10; grab Flashlight; press R; press E; wait 1");
+		Assert.Contains("error: no button Charger", log);
+		Assert.Equal("hud: none", Status("hud"));
+		Assert.Contains("life 40.0%", Status("battery Flashlight"));
+	}
+
+	[Fact]
+	public void OtherKeysWorkInPlaceOfRAndE() {
+		Start("[Controls]\nChargeKey = G + LeftControl\nLaserKey = H\n", Select + "; grab Flashlight; press R; press E; wait 1");
+		Assert.Contains("life 40.0%", Status("battery Flashlight"));
+		Run("press LeftControl; press G; press H; wait 2");
+		Assert.Contains("life 100.0%", Status("battery Flashlight"));
+	}
+}
+
+public class GuardTests : HostTest {
+	[Fact]
+	public void GrabbingTheCarrierIsRefusedAndStopsTheCharger() {
+		string log = Start("", Select + "; grab Flashlight; press R; press E; wait 0.5; grab Item Drone Battery(Clone); wait 0.5");
+		Assert.Contains("grab refused: Item Drone Battery(Clone)", log);
+		Assert.Equal(0, Carriers("Item Drone Battery"));
+		Assert.Matches(@"life 5\d\.\d%, bars 2/4, charging no", Status("battery Flashlight"));
+	}
+}
+
+public class HostingTests : HostTest {
+	static int Count(string log, string pattern) => Regex.Matches(log, pattern).Count;
+
+	[Fact]
+	public void TheOtherPlayersReceiveTheChargeBeamEvenOneWhoJoinsLate() {
+		string log = Start("", Select + "; multiplayer 2; grab Flashlight; press R; press E; wait 0.3");
+		string view = Regex.Match(log, @"\[Photon\] Instantiate Items/Item Drone Battery view (\d+)").Groups[1].Value;
+		log += Run("multiplayer 3; wait 0.9");
+		foreach (string player in new[] { "Player 2", "Player 3", "Player 4" })
+			foreach (string rpc in new[] { "NewRayHitPointRPC", "MagnetActiveToggleRPC", "StateSetRPC" })
+				Assert.Equal(1, Count(log, $"RPC {rpc} view {view} -> {player} "));
+		Assert.InRange(Count(log, $"SetPositionRPC view {view} -> Others"), 12, 24);
+		Assert.Contains($"[Photon] Destroy Item Drone Battery(Clone) view {view}", Run("wait 1"));
+		Run("stage; wait 0.1");
+		Level<ItemBattery>().GetComponent<Photon.Pun.PhotonView>().ViewID = 0;
+		Assert.Contains("Charge beam target has no network identity", Run("grab Flashlight; release R; release E; wait 0.1; press R; press E; wait 0.1"));
+	}
+
+	[Fact]
+	public void TheOtherPlayersSeeTheStationTheEyesTheLaserAndTheZap() {
+		string log = Start("", Select + "; multiplayer 1; " + FillLaser);
+		Assert.Matches(@"RemoveBufferedRPCs ChargingStationSegmentChangedRPC view \d+\n\[Photon\] RPC ChargingStationSegmentChangedRPC view \d+ -> OthersBuffered \(9\)", log);
+		Assert.InRange(Count(log, "EyeMaterialOverrideRPC view \\d+ -> Others \\(Yellow, True\\)"), 10, 11);
+		log = Run("goto Enemy; press R; press E; wait 0.5; release R; release E; press Q; wait 1");
+		Assert.Matches(@"Instantiate Items/Item Gun Laser view \d+ at \(0.00, 5000.00, 0.00\)", log);
+		Assert.Matches(@"RPC StateSetRPC view \d+ -> Others \(1\)", log);
+		Assert.Matches(@"RPC SetPositionRPC view \d+ -> Others \(\(0.00, 1.00, 4.00\)", log);
+	}
+}
+
+[BepInPlugin("local.dramerex.hostdragonborn", "HostDragonborn", "1.0.0")]
+public class Dragonborn : BaseUnityPlugin {
+	internal static void Offer() => RoleMenu.Register("local.dramerex.hostdragonborn", "Dragonborn", "A bare role.", 1, () => true, _ => { });
+	void Awake() => Offer();
+	void OnDestroy() => RoleMenu.Unregister("local.dramerex.hostdragonborn");
+}
+
+public class RetireTests : HostTest {
+	[Fact]
+	public void DragonbornIsDisabledAndUnregisteredOnce() {
+		Start("", "wait 0.1; press F10; wait 0.1; release F10; wait 0.1", typeof(Dragonborn));
+		Assert.False(BepInEx.Bootstrap.Chainloader.PluginInfos["local.dramerex.hostdragonborn"].Instance.enabled);
+		Assert.DoesNotContain(GUI.LastFrame, d => d.Text == "Dragonborn");
+		Dragonborn.Offer();
+		Run("wait 0.1");
+		Assert.Contains(GUI.LastFrame, d => d.Text == "Dragonborn");
+	}
+}
