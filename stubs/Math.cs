@@ -100,7 +100,6 @@ namespace UnityEngine {
 	public struct Bounds {
 		public Vector3 min, max;
 		public Vector3 center => (min + max) * 0.5f;
-		public Vector3 size => max - min;
 		public bool Intersects(Bounds o) =>
 			min.x <= o.max.x && max.x >= o.min.x && min.y <= o.max.y && max.y >= o.min.y && min.z <= o.max.z && max.z >= o.min.z;
 		/// <summary>The axis-aligned box around the unit cube (centred on the origin) carried through a matrix.</summary>

@@ -11,7 +11,9 @@ public abstract class HostTest : IDisposable {
 	readonly string root = Directory.CreateTempSubdirectory().FullName;
 	Commands host;
 
-	protected const string Select = "press F10; wait 0.1; release F10; click Charger; wait 0.1; press F10; wait 0.1; release F10; wait 0.5";
+	/// <summary>Opens the role menu, clicks Charger (selecting or deselecting it) and closes the menu.</summary>
+	protected const string ClickCharger = "press F10; wait 0.1; release F10; click Charger; wait 0.1; press F10; wait 0.1; release F10";
+	protected const string Select = ClickCharger + "; wait 0.5";
 	protected const string PadChord = "[Controls]\nGamepadChargeButton = LeftShoulder\nGamepadLaserButton = RightShoulder\n";
 	protected const string FillLaser = "goto Charging Station; wait 6; press W; press LeftShift; wait 21; release W; release LeftShift; wait 0.1";
 

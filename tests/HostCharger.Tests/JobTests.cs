@@ -24,7 +24,7 @@ public class RoleMenuTests : HostTest {
 		Run("click Charger; wait 0.1; press F10; wait 0.1; release F10; wait 0.5; grab Flashlight; press R; press E; wait 0.5");
 		Assert.True(RoleMenu.IsSelected(Plugin.Id));
 		Assert.Contains("charging yes", Status("battery Flashlight"));
-		Run("press F10; wait 0.1; release F10; click Charger; wait 0.1; press F10; wait 0.1; release F10; wait 0.5");
+		Run(Select);
 		Assert.False(RoleMenu.IsSelected(Plugin.Id));
 		Assert.Contains("charging no", Status("battery Flashlight"));
 		Assert.Equal(0, Carriers(""));
@@ -71,7 +71,7 @@ public class RechargeTests : HostTest {
 		Assert.Contains("speed 1.50", Status("player"));
 		Run("release W; shop; press W; wait 0.5");
 		Assert.Contains("speed 3.00", Status("player"));
-		Run("stage; press F10; wait 0.1; release F10; click Charger; wait 0.1; press F10; wait 0.1; release F10; wait 0.5");
+		Run("stage; " + Select);
 		Assert.Contains("speed 3.00", Status("player"));
 	}
 
@@ -146,7 +146,7 @@ public class ZapTests : HostTest {
 		Run("wait 3; press Q; wait 0.4; release Q");
 		Assert.Contains("health 80, stunned no", Status("enemy"));
 		Assert.StartsWith("sparks: Sparks", Status("sparks"));
-		Run("wait 2; press F10; wait 0.1; release F10; click Charger; wait 0.1; press F10; wait 0.1; release F10; press Q; wait 0.4; release Q");
+		Run("wait 2; " + ClickCharger + "; press Q; wait 0.4; release Q");
 		Assert.Contains("health 70, stunned no", Status("enemy"));
 		Assert.Equal(0, Carriers("Item Stun Baton"));
 	}
