@@ -209,7 +209,10 @@ public class ItemToggle : MonoBehaviour {
 	public int playerTogglePhotonID;
 	bool toggleStatePrevious;
 	void Start() => toggleStatePrevious = toggleState;
-	void ToggleItem(bool toggle, int player) { toggleState = toggle; playerTogglePhotonID = player; }
+	void ToggleItem(bool toggle, int player) {
+		toggleState = toggle; playerTogglePhotonID = player;
+		if (SemiFunc.IsMultiplayer()) GetComponent<PhotonView>().RPC("ToggleItemRPC", RpcTarget.Others, toggle, player);
+	}
 	/// <summary>The impulse is true on the frame the toggle changed.</summary>
 	void Update() { toggleImpulse = toggleState != toggleStatePrevious; toggleStatePrevious = toggleState; }
 }
@@ -231,9 +234,14 @@ public class ItemDrone : MonoBehaviour {
 	public Transform hitTransform;
 	ItemToggle itemToggle;
 	void Start() { itemToggle = GetComponent<ItemToggle>(); currentState = State.Idle; }
-	void StateSet(State state) => currentState = state;
-	void NewRayHitPoint(Vector3 point, int viewID, int colliderID, Transform target) { rayHitPosition = point; hitViewID = viewID; hitColliderID = colliderID; hitTransform = target; }
-	void MagnetActiveToggle(bool active) => magnetActive = active;
+	/// <summary>Each of these does its work here and, in a room, sends its RPC form to the other players.</summary>
+	void StateSet(State state) { currentState = state; Send("StateSetRPC", (int)state); }
+	void NewRayHitPoint(Vector3 point, int viewID, int colliderID, Transform target) {
+		rayHitPosition = point; hitViewID = viewID; hitColliderID = colliderID; hitTransform = target;
+		Send("NewRayHitPointRPC", point, viewID, colliderID);
+	}
+	void MagnetActiveToggle(bool active) { magnetActive = active; Send("MagnetActiveToggleRPC", active); }
+	void Send(string rpc, params object[] parameters) { if (SemiFunc.IsMultiplayer()) GetComponent<PhotonView>().RPC(rpc, RpcTarget.Others, parameters); }
 	/// <summary>While attached and switched on, the line runs from the drone to the hit point.</summary>
 	void StateAttached() { if (magnetActive && itemToggle.toggleState) lineBetweenTwoPoints.DrawLine(transform.position, rayHitPosition); }
 }

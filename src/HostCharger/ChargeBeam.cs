@@ -91,7 +91,7 @@ internal sealed class ChargeBeam : IDisposable
             Native.Call(drone, "StateSet", ItemDrone.State.Attached);
             Ready = true;
             if (SemiFunc.IsMultiplayer())
-                foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList) observers[player.ActorNumber] = Time.unscaledTime + 0.5f;
+                foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList) observers[player.ActorNumber] = -1;
         }
         if (Ready && SemiFunc.IsMultiplayer()) SyncNewObservers();
     }

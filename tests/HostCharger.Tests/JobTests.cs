@@ -215,12 +215,17 @@ public class HostingTests : HostTest {
 	public void TheOtherPlayersReceiveTheChargeBeamEvenOneWhoJoinsLate() {
 		string log = Start("", Select + "; multiplayer 2; grab Flashlight; press R; press E; wait 0.3");
 		string view = Regex.Match(log, @"\[Photon\] Instantiate Items/Item Drone Battery view (\d+)").Groups[1].Value;
-		log += Run("multiplayer 3; wait 0.9");
-		foreach (string player in new[] { "Player 2", "Player 3", "Player 4" })
-			foreach (string rpc in new[] { "NewRayHitPointRPC", "MagnetActiveToggleRPC", "StateSetRPC" })
-				Assert.Equal(1, Count(log, $"RPC {rpc} view {view} -> {player} "));
-		Assert.InRange(Count(log, $"SetPositionRPC view {view} -> Others"), 12, 24);
-		Assert.Contains($"[Photon] Destroy Item Drone Battery(Clone) view {view}", Run("wait 1"));
+		foreach (string rpc in new[] { "ToggleItemRPC", "NewRayHitPointRPC", "MagnetActiveToggleRPC", "StateSetRPC" })
+			Assert.Equal(1, Count(log, $"RPC {rpc} view {view} -> Others "));
+		string late = Run("multiplayer 3; wait 0.4");
+		Assert.DoesNotContain("-> Player 4", late);
+		late += Run("wait 0.5");
+		string ended = Run("wait 1");
+		foreach (string rpc in new[] { "NewRayHitPointRPC", "MagnetActiveToggleRPC", "StateSetRPC" })
+			Assert.Equal(1, Count(late + ended, $"RPC {rpc} view {view} -> Player 4 "));
+		Assert.Equal(0, Count(log + late + ended, @"-> Player [23] "));
+		Assert.InRange(Count(log + late, $"SetPositionRPC view {view} -> Others"), 12, 24);
+		Assert.Contains($"[Photon] Destroy Item Drone Battery(Clone) view {view}", ended);
 		Run("stage; wait 0.1");
 		Level<ItemBattery>().GetComponent<Photon.Pun.PhotonView>().ViewID = 0;
 		Assert.Contains("Charge beam target has no network identity", Run("grab Flashlight; release R; release E; wait 0.1; press R; press E; wait 0.1"));
