@@ -224,18 +224,19 @@ internal sealed class CombinedGate {
 }
 
 internal sealed class ReservationGate {
-    bool latched;
+    bool latched, unreserved;
     /// <summary>
     /// Latches when a reserved button is pressed and holds through its release frame; a press that
     /// began before the reservation never latches.
     /// </summary>
     internal bool Sample(bool requested, bool pressed, bool released, bool usable) {
-        if (!usable) { latched = false; return false; }
-        if (requested && pressed) latched = true;
+        if (!usable) { latched = false; unreserved = pressed; return false; }
+        if (pressed && !requested && !latched) unreserved = true;
+        if (requested && pressed && !unreserved) latched = true;
         bool visible = latched && (pressed || released);
         // The latch clears only once the button is fully idle, so a hold that outlasts the request
         // stays hidden until release.
-        if (!pressed && !released) latched = false;
+        if (!pressed && !released) latched = unreserved = false;
         return visible;
     }
 }

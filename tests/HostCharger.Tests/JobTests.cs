@@ -173,6 +173,13 @@ public class GamepadTests : HostTest {
 	}
 
 	[Fact]
+	public void AHoldThatBeganBeforeTheChordStaysWithTheGame() {
+		Start(PadChord, Select + "; grab Crate; pad LeftShoulder; wait 0.5; pad RightShoulder; wait 0.5");
+		Assert.Contains("turned 90 degrees", Status("held"));
+		Assert.Contains("tumbling no", Status("player"));
+	}
+
+	[Fact]
 	public void WithoutSuppressionTheGameActsOnTheChordToo() {
 		Start(PadChord + "SuppressConflictingGamepadActions = false\n", Select + "; grab Crate; pad LeftShoulder; pad RightShoulder; wait 0.5");
 		Assert.Contains("tumbling yes", Status("player"));

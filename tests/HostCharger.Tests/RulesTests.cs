@@ -123,6 +123,8 @@ public class GateTests {
 	public void AReservedPressStaysHiddenThroughItsReleaseFrame() {
 		ReservationGate gate = new ReservationGate();
 		Assert.False(gate.Sample(false, true, false, true));
+		Assert.False(gate.Sample(true, true, false, true));
+		Assert.False(gate.Sample(true, false, false, true));
 		Assert.True(gate.Sample(true, true, false, true));
 		Assert.True(gate.Sample(false, true, false, true));
 		Assert.True(gate.Sample(false, false, true, true));
