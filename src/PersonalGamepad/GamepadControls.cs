@@ -231,7 +231,7 @@ internal sealed class ReservationGate {
     /// </summary>
     internal bool Sample(bool requested, bool pressed, bool released, bool usable) {
         if (!usable) { latched = false; unreserved = pressed; return false; }
-        if (pressed && !requested && !latched) unreserved = true;
+        if (pressed && !requested) unreserved = true;
         if (requested && pressed && !unreserved) latched = true;
         bool visible = latched && (pressed || released);
         // The latch clears only once the button is fully idle, so a hold that outlasts the request
