@@ -406,7 +406,7 @@ namespace HostCharger {
 				sceneHandle != (int)SceneManager.GetActiveScene().handle || Time.deltaTime <= 0f || Time.timeScale <= 0f ||
 				!GameDirector.instance || GameDirector.instance.currentState != GameDirector.gameState.Main ||
 				Native.Get<bool>(RunManager.instance, "restarting") || SemiFunc.RunIsShop() ||
-				Native.Get<bool>(RunManager.instance, "levelIsShop") || rules.Energy >= 20d ||
+				Native.Get<bool>(RunManager.instance, "levelIsShop") || rules.IsFull ||
 				stationRecoveredFrame == Time.frameCount)
 				return false;
 			PlayerAvatar avatar = PlayerAvatar.instance;

@@ -5,7 +5,7 @@ using System;
 internal sealed class ChargerRules
 {
     private const double InitialEnergy = 10d;
-    internal double Energy { get; private set; } = 10;
+    internal double Energy { get; private set; } = InitialEnergy;
     internal double LaserCharge { get; private set; }
     internal bool CanTumbleZap => Energy >= 1;
     internal bool IsFull => Energy >= 20;
@@ -33,8 +33,8 @@ internal sealed class ChargerRules
         if (!(dt > 0) || double.IsInfinity(dt) || !(chargeRate > 0) || double.IsInfinity(chargeRate) || !(stationEnergy > 0) || double.IsInfinity(stationEnergy)) return 0;
         // Example: rate 0.1 costs 1 station unit per energy; gain is capped at 2 per second and by
         // the room left under 20.
-        double generalCost = chargeRate * 10, gained = Math.Min(20 - Energy, Math.Min(dt * 2, stationEnergy / generalCost));
-        Energy += gained; stationEnergy = Math.Max(0, stationEnergy - gained * generalCost); return gained;
+        double costPerEnergy = chargeRate * 10, gained = Math.Min(20 - Energy, Math.Min(dt * 2, stationEnergy / costPerEnergy));
+        Energy += gained; stationEnergy = Math.Max(0, stationEnergy - gained * costPerEnergy); return gained;
     }
     internal double Spend(double wanted)
     {
@@ -55,13 +55,13 @@ internal sealed class ChargerInput
     internal bool LaserHeld { get; private set; }
     internal bool PressStarted { get; private set; }
     internal void Block() { blocked = true; prevChord = false; mode = ActionMode.None; targetId = 0; ChargeHeld = LaserHeld = PressStarted = false; }
-    internal void Step(bool allowed, bool down, bool up, bool holdingObject, int batteryId)
+    internal void Step(bool allowed, bool chargeKeyHeld, bool laserKeyHeld, bool holdingObject, int batteryId)
     {
         ChargeHeld = LaserHeld = PressStarted = false;
         if (!allowed) { Block(); return; }
         // After a block the chord must be fully released before it can start again.
-        if (blocked) { if (!down && !up) blocked = false; return; }
-        if (!down || !up) { prevChord = false; mode = ActionMode.None; targetId = 0; return; }
+        if (blocked) { if (!chargeKeyHeld && !laserKeyHeld) blocked = false; return; }
+        if (!chargeKeyHeld || !laserKeyHeld) { prevChord = false; mode = ActionMode.None; targetId = 0; return; }
         if (!prevChord)
         {
             PressStarted = true; targetId = batteryId;
