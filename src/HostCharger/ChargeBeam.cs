@@ -1,10 +1,8 @@
 namespace HostCharger;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 /// <summary>
 /// Borrows the game's battery drone prefab as an inert carrier so its own line draws the beam on
@@ -50,12 +48,11 @@ internal sealed class ChargeBeam : IDisposable
         // A local-space line would follow the tiny carrier scale, so only a world-space line is
         // accepted.
         if (!line || !line.useWorldSpace) throw new InvalidOperationException("Native charge beam is not world-space; no host-only fallback.");
-        const float scale = 0.0001f;
         root = SemiFunc.IsMultiplayer()
-            ? PhotonNetwork.Instantiate(carrierPrefab.ResourcePath, hand.position, Quaternion.identity, 0, new object[] { scale, scale, scale, "local.example.hostcharger" })
+            ? PhotonNetwork.Instantiate(carrierPrefab.ResourcePath, hand.position, Quaternion.identity, 0, new object[] { Scale, Scale, Scale, "local.example.hostcharger" })
             : UnityEngine.Object.Instantiate(carrierPrefab.Prefab, hand.position, Quaternion.identity);
         if (!root) throw new InvalidOperationException("Charge beam carrier failed to spawn.");
-        root.transform.localScale = Vector3.one * scale;
+        root.transform.localScale = Vector3.one * Scale;
         drone = root.GetComponent<ItemDrone>(); physics = root.GetComponent<PhysGrabObject>(); view = root.GetComponent<PhotonView>();
         // Turns off the drone's own behaviour and physics scripts so the carrier only draws and
         // cannot be grabbed or moved by the game.

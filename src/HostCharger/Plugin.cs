@@ -5,7 +5,6 @@ using System.Reflection.Emit;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using HostRoleSeries;
 using PersonalGamepad;
@@ -239,7 +238,7 @@ namespace HostCharger {
 				// Leaving the world removes all patches. They are applied again, only once the
 				// role is selected, through the null check below.
 				if (!WorldReady()) { StopAll(); stage = null; harmony?.UnpatchSelf(); harmony = null; return; }
-				int activeScene = (int)SceneManager.GetActiveScene().handle;
+				int activeScene = SceneManager.GetActiveScene().handle;
 				// The plugin resets when either the level generator instance or the active scene
 				// handle changes, because either one marks a new stage.
 				if (stage != LevelGenerator.Instance || sceneHandle != activeScene) EnterLevel(activeScene);
@@ -403,7 +402,7 @@ namespace HostCharger {
 		internal static float CrouchSpeedForRole(PlayerController player) { return player.CrouchSpeed * MovementScaleForRole(player); }
 		bool CanRechargeAt(ChargingStation station) {
 			if (!isActiveAndEnabled || !modEnabled.Value || !RoleMenuSelected() || !WorldReady() || stage != LevelGenerator.Instance ||
-				sceneHandle != (int)SceneManager.GetActiveScene().handle || Time.deltaTime <= 0f || Time.timeScale <= 0f ||
+				sceneHandle != SceneManager.GetActiveScene().handle || Time.deltaTime <= 0f || Time.timeScale <= 0f ||
 				!GameDirector.instance || GameDirector.instance.currentState != GameDirector.gameState.Main ||
 				Native.Get<bool>(RunManager.instance, "restarting") || SemiFunc.RunIsShop() ||
 				Native.Get<bool>(RunManager.instance, "levelIsShop") || rules.IsFull ||
@@ -465,7 +464,7 @@ namespace HostCharger {
 			PlayerAvatar p = PlayerAvatar.instance;
 			PlayerTumble tumble = p ? Native.Get<PlayerTumble>(p, "tumble") : null;
 			return isActiveAndEnabled && modEnabled.Value && RoleMenuSelected() && WorldReady() && stage == LevelGenerator.Instance &&
-				sceneHandle == (int)SceneManager.GetActiveScene().handle && rules.CanTumbleZap && p && tumble && tumble.hurtCollider == hitbox &&
+				sceneHandle == SceneManager.GetActiveScene().handle && rules.CanTumbleZap && p && tumble && tumble.hurtCollider == hitbox &&
 				hitbox.enemyLogic && hitbox.gameObject.activeInHierarchy &&
 				Native.Get<bool>(p, "isTumbling") && !Native.Get<bool>(p, "deadSet");
 		}
@@ -488,7 +487,7 @@ prefabRef.Prefab.GetComponentInChildren<HurtCollider>(true);
 				EnemyStateStunned state = Native.Get<EnemyStateStunned>(enemy, "StateStunned");
 				// The stun uses the prodzap prefab's own time and type limit. Enemies of a higher
 				// type than the prodzap can stun are given the effect but are not stunned.
-				if (Native.Get<bool>(enemy, "HasStateStunned") && state && (int)enemy.Type <= (int)prefabHit.enemyStunType)
+				if (Native.Get<bool>(enemy, "HasStateStunned") && state && enemy.Type <= prefabHit.enemyStunType)
 					state.Set(prefabHit.enemyStunTime);
 			} catch { reserved?.Dispose(); if (reserved != null) zapEffects.Remove(reserved); throw; }
 		}

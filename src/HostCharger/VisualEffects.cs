@@ -1,5 +1,4 @@
 using System;
-using BepInEx;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
