@@ -160,7 +160,7 @@ public sealed class GamepadControls {
         if (KeyboardReservation != null && KeyboardReservation(key)) { result = false; return; }
         // Gamepad reservation filtering only applies to these two action keys; every other key
         // passes unchanged.
-        if (key != (InputKey)14 && key != (InputKey)11) return;
+        if (key != InputKey.Tumble && key != InputKey.Rotate) return;
         Gamepad pad = CurrentPad();
         int id = pad?.deviceId ?? -1;
         // Latches belong to one device; switching pads drops them all.
