@@ -42,9 +42,9 @@ internal sealed class ChargeBeam : IDisposable
         foreach (Item item in StatsManager.instance.itemDictionary.Values)
             if (item && item.prefab?.IsValid() == true) { var prefab = item.prefab.Prefab; if (prefab && prefab.GetComponent<ItemDroneBattery>() && prefab.GetComponent<ItemDrone>() && !string.IsNullOrEmpty(item.prefab.ResourcePath)) { carrierPrefab = item.prefab; break; } }
         if (carrierPrefab == null) throw new InvalidOperationException("Native battery drone prefab unavailable.");
-        LineBetweenTwoPoints carrier = carrierPrefab.Prefab.GetComponent<ItemDrone>().lineBetweenTwoPoints;
-        Transform finish = carrier ? carrier.transform.Find("Line") : null;
-        LineRenderer line = finish ? finish.GetComponent<LineRenderer>() : null;
+        LineBetweenTwoPoints points = carrierPrefab.Prefab.GetComponent<ItemDrone>().lineBetweenTwoPoints;
+        Transform lineTransform = points ? points.transform.Find("Line") : null;
+        LineRenderer line = lineTransform ? lineTransform.GetComponent<LineRenderer>() : null;
         // A local-space line would follow the tiny carrier scale, so only a world-space line is
         // accepted.
         if (!line || !line.useWorldSpace) throw new InvalidOperationException("Native charge beam is not world-space; no host-only fallback.");
@@ -72,8 +72,8 @@ internal sealed class ChargeBeam : IDisposable
     internal void Tick()
     {
         if (!root || !target || !attachment || !hand) throw new InvalidOperationException("Charge beam target/hand lost.");
-        Transform optics = PlayerAvatar.instance.localCamera.GetOverrideTransform();
-        Vector3 position = hand.position + optics.right * 0.04f;
+        Transform camera = PlayerAvatar.instance.localCamera.GetOverrideTransform();
+        Vector3 position = hand.position + camera.right * 0.04f;
         physics.SetPositionLogic(position, Quaternion.identity);
         // The position RPC is capped at one every 0.05 s of unscaled time, about 20 per second.
         if (Time.unscaledTime >= nextMove) { nextMove = Time.unscaledTime + 0.05f; if (SemiFunc.IsMultiplayer()) view.RPC("SetPositionRPC", RpcTarget.Others, position, Quaternion.identity); }

@@ -520,7 +520,7 @@ prefabRef.Prefab.GetComponentInChildren<HurtCollider>(true);
 			Logger.LogError("Prodzap tumble effect failed: " + e);
 		}
 		[HarmonyPatch(typeof(PhysGrabObject), "GrabStartedRPC")]
-		static class ProtectLaser {
+		static class ProtectOwnedGrab {
 			static bool Prefix(PhysGrabObject __instance) {
 				// Grabbing or linking an object this plugin created cancels the grab and stops
 				// every Charger activity.
@@ -529,7 +529,7 @@ prefabRef.Prefab.GetComponentInChildren<HurtCollider>(true);
 			}
 		}
 		[HarmonyPatch(typeof(PhysGrabObject), nameof(PhysGrabObject.GrabLink))]
-		static class ProtectLaserLink {
+		static class ProtectOwnedLink {
 			static bool Prefix(PhysGrabObject __instance) {
 				if (!Owns(__instance)) return true;
 				Plugin.Current.StopAll(); return false;

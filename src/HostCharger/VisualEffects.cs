@@ -52,11 +52,11 @@ internal sealed class LaserCarrier : IDisposable
     {
         // Dividing by Scale undoes the root's 0.0001 shrink for this branch alone. A local scale
         // of 1 becomes 10000, so the hitbox has native world size while the visuals stay tiny.
-        var b=nativeLaser.semiLaser.hurtColliderRotation;
+        var branch=nativeLaser.semiLaser.hurtColliderRotation;
         // This branch must have exactly one HurtCollider and no renderers or lights, or enlarging
         // it would show a huge object.
-        if (!b || !b.IsChildOf(root.transform) || b.GetComponentsInChildren<HurtCollider>(true).Length!=1 || b.GetComponentsInChildren<Renderer>(true).Length!=0 || b.GetComponentsInChildren<Light>(true).Length!=0) throw new InvalidOperationException("Laser damage branch is not an isolated invisible hitbox; no visual-scale fallback.");
-        b.localScale/=Scale; plugin.Detail("Laser hitbox restored: world scale="+b.lossyScale+"; native thickness="+nativeLaser.semiLaser.hurtColliderBeamThickness);
+        if (!branch || !branch.IsChildOf(root.transform) || branch.GetComponentsInChildren<HurtCollider>(true).Length!=1 || branch.GetComponentsInChildren<Renderer>(true).Length!=0 || branch.GetComponentsInChildren<Light>(true).Length!=0) throw new InvalidOperationException("Laser damage branch is not an isolated invisible hitbox; no visual-scale fallback.");
+        branch.localScale/=Scale; plugin.Detail("Laser hitbox restored: world scale="+branch.lossyScale+"; native thickness="+nativeLaser.semiLaser.hurtColliderBeamThickness);
     }
     internal void Place()
     {
