@@ -63,7 +63,7 @@ internal sealed class LaserCarrier : IDisposable
         if (!root||!eyes||!eyes.pupilLeft||!eyes.pupilRight||!player||!player.localCamera) throw new InvalidOperationException("Laser carrier/eye anchors lost.");
         // Starts at the midpoint between the pupils, moved 0.08 units along the camera's forward
         // direction.
-        var camera=player.localCamera.GetOverrideTransform(); var origin=(eyes.pupilLeft.position+eyes.pupilRight.position)*.5f + camera.forward*ActivationDelay; var cameraPosition=camera.position; var fromCamera=origin-cameraPosition;
+        var camera=player.localCamera.GetOverrideTransform(); var origin=(eyes.pupilLeft.position+eyes.pupilRight.position)*.5f + camera.forward*.08f; var cameraPosition=camera.position; var fromCamera=origin-cameraPosition;
         // If geometry lies between the camera and that point, the start moves 0.03 units in front
         // of the hit, so the beam never starts behind a wall.
         if (fromCamera.sqrMagnitude>1e-6f && Physics.Raycast(cameraPosition,fromCamera.normalized,out var blocked,fromCamera.magnitude,SemiFunc.LayerMaskGetVisionObstruct())) origin=blocked.point-fromCamera.normalized*.03f;
