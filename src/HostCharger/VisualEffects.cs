@@ -125,13 +125,13 @@ internal sealed class ProdzapEffect : IDisposable
     }
     internal void Create(PrefabRef source)
     {
-        var b=source.Prefab.GetComponent<ItemStunBaton>(); var m=source.Prefab.GetComponent<ItemMelee>();
+        var prefabBaton=source.Prefab.GetComponent<ItemStunBaton>(); var prefabMelee=source.Prefab.GetComponent<ItemMelee>();
         bool found=false;
         // The sparks must come from the baton's own onHit to PlayParticles route, so SwingHit
         // alone can trigger them.
-        for(int i=0;i<m.onHit.GetPersistentEventCount();i++) if(m.onHit.GetPersistentTarget(i)==b&&m.onHit.GetPersistentMethodName(i)=="PlayParticles") found=true;
-        if(!found||!b.stunBatonEffects) throw new InvalidOperationException("Prodzap native hit-to-particle route unavailable.");
-        var particles=b.stunBatonEffects.GetComponentsInChildren<ParticleSystem>(true);
+        for(int i=0;i<prefabMelee.onHit.GetPersistentEventCount();i++) if(prefabMelee.onHit.GetPersistentTarget(i)==prefabBaton&&prefabMelee.onHit.GetPersistentMethodName(i)=="PlayParticles") found=true;
+        if(!found||!prefabBaton.stunBatonEffects) throw new InvalidOperationException("Prodzap native hit-to-particle route unavailable.");
+        var particles=prefabBaton.stunBatonEffects.GetComponentsInChildren<ParticleSystem>(true);
         if(particles.Length==0) throw new InvalidOperationException("Prodzap has no native electric particles.");
         lifetime=1; warmup=.4f;
         // Local scaling mode keeps the particles from shrinking with the 0.0001 root. Non-looping
